@@ -72,13 +72,19 @@ internal sealed class DesktopShell : IDisposable
         };
         // Runs again on Shown, because the tray icon must exist before the tray is made visible.
         window.HandleCreated += delegate { RefreshIcons(); };
-        window.DpiChanged += delegate { RefreshIcons(); };
+        // Mono's Windows Forms has no DpiChanged, and naming it there fails the whole constructor.
+        if (typeof(Form).GetEvent("DpiChanged") != null) OnDpiChanged();
         window.Shown += delegate
         {
             RefreshIcons();
             tray.Visible = true;
         };
         window.Disposed += delegate { Dispose(); };
+    }
+
+    private void OnDpiChanged()
+    {
+        window.DpiChanged += delegate { RefreshIcons(); };
     }
 
     private void Open()
