@@ -73,7 +73,7 @@ internal sealed class DesktopShell : IDisposable
         // Runs again on Shown, because the tray icon must exist before the tray is made visible.
         window.HandleCreated += delegate { RefreshIcons(); };
         // Mono's Windows Forms has no DpiChanged, and naming it there fails the whole constructor.
-        if (typeof(Form).GetEvent("DpiChanged") != null) OnDpiChanged();
+        if (typeof(Form).GetEvent("DpiChanged") != null) RefreshIconsOnDpiChanged();
         window.Shown += delegate
         {
             RefreshIcons();
@@ -82,7 +82,7 @@ internal sealed class DesktopShell : IDisposable
         window.Disposed += delegate { Dispose(); };
     }
 
-    private void OnDpiChanged()
+    private void RefreshIconsOnDpiChanged()
     {
         window.DpiChanged += delegate { RefreshIcons(); };
     }
