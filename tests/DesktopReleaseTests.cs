@@ -11,11 +11,11 @@ public class DesktopReleaseTests
 {
     private static readonly string Digest = new string('0', 64);
 
-    private static string Manifest(string header, string version)
+    private static string Manifest(string header)
     {
         var signature = new byte[512];
         new Random(1).NextBytes(signature);
-        return header + "\n" + version + "\n10\n" + Digest + "\n" + Convert.ToBase64String(signature) + "\n";
+        return header + "\n1.2.3\n10\n" + Digest + "\n" + Convert.ToBase64String(signature) + "\n";
     }
 
     /// <summary>Serves one request at ReleaseOrigin, the test's loopback port, while call runs.</summary>
@@ -46,10 +46,10 @@ public class DesktopReleaseTests
     [Fact]
     public void VerifyRejectsMalformedAndUnsignedManifests()
     {
-        var manifest = Manifest("ZALVATRO-WINDOWS-X64-V1", "1.2.3");
+        var manifest = Manifest("ZALVATRO-WINDOWS-X64-V1");
         Assert.Throws<InvalidDataException>(() => DesktopRelease.Verify(manifest.Substring(manifest.IndexOf('\n') + 1)));
         Assert.Throws<InvalidDataException>(() => DesktopRelease.Verify(manifest + "\r"));
-        Assert.Throws<InvalidDataException>(() => DesktopRelease.Verify(Manifest("ZALVATRO-LINUX-X64-V1", "1.2.3")));
+        Assert.Throws<InvalidDataException>(() => DesktopRelease.Verify(Manifest("ZALVATRO-LINUX-X64-V1")));
         var e = Assert.Throws<CryptographicException>(() => DesktopRelease.Verify(manifest));
         Assert.Equal("Invalid release signature.", e.Message);
     }
@@ -57,7 +57,7 @@ public class DesktopReleaseTests
     [Fact]
     public async Task LatestRefusesUnsignedMissingAndOversizedFeeds()
     {
-        var feed = Encoding.ASCII.GetBytes(Manifest("ZALVATRO-WINDOWS-X64-V1", "1.2.3"));
+        var feed = Encoding.ASCII.GetBytes(Manifest("ZALVATRO-WINDOWS-X64-V1"));
         await Assert.ThrowsAsync<CryptographicException>(() =>
             Serving(DesktopRelease.Feed, HttpStatusCode.OK, feed, DesktopRelease.Latest));
         await Assert.ThrowsAsync<InvalidDataException>(() =>
