@@ -42,13 +42,11 @@ internal sealed class DesktopRelease
 		// newline; the signature line and the empty trailer are excluded.
 		string signed = string.Join("\n", lines, 0, 4) + "\n";
 		byte[] modulus = new byte[PublicModulus.Length / 2];
-		int i;
-		for (i = 0; i < modulus.Length; i++)
+		for (int i = 0; i < modulus.Length; i++)
 		{
 			modulus[i] = Convert.ToByte(PublicModulus.Substring(i * 2, 2), 16);
 		}
-		RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(new CspParameters(24)); // PROV_RSA_AES
-		try
+		using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(new CspParameters(24))) // PROV_RSA_AES
 		{
 			rsa.PersistKeyInCsp = false;
 			rsa.ImportParameters(new RSAParameters { Modulus = modulus, Exponent = new byte[] { 1, 0, 1 } });
@@ -56,10 +54,6 @@ internal sealed class DesktopRelease
 			{
 				throw new CryptographicException("Invalid release signature.");
 			}
-		}
-		finally
-		{
-			if (rsa != null) { rsa.Dispose(); }
 		}
 		Version version;
 		long size;
