@@ -2,6 +2,7 @@ using System;
 using System.Configuration;
 using System.Globalization;
 using System.IO;
+using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
@@ -62,7 +63,7 @@ internal sealed class DesktopRelease
 			|| version.Revision != -1
 			|| version.ToString() != lines[1]
 			|| !long.TryParse(lines[2], NumberStyles.None, CultureInfo.InvariantCulture, out size)
-			|| size < 1 || size > DesktopRelease.Limit
+			|| size < 1 || size > Limit
 			|| !Regex.IsMatch(lines[3], "\\A[0-9a-f]{64}\\z"))
 		{
 			throw new InvalidDataException("Invalid release metadata.");
@@ -79,7 +80,7 @@ internal sealed class DesktopRelease
 		using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, Origin + name))
 		using (HttpResponseMessage response = await Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token))
 		{
-			if (response.StatusCode != System.Net.HttpStatusCode.OK
+			if (response.StatusCode != HttpStatusCode.OK
 				|| response.Content.Headers.ContentLength > limit)
 			{
 				throw new InvalidDataException("Unexpected update response.");
@@ -105,7 +106,7 @@ internal sealed class DesktopRelease
 		{
 			// The feed is capped at 4096 bytes and the whole request, body included, at 15
 			// seconds.
-			await CopyBounded(DesktopRelease.Feed, feed, 4096, cancel.Token);
+			await CopyBounded(Feed, feed, 4096, cancel.Token);
 			return Verify(Encoding.ASCII.GetString(feed.ToArray()));
 		}
 	}
